@@ -95,13 +95,24 @@ public class DeviceTests : EngineTest
     [Fact]
     public void DeviceRaisesDisconnectedWhenTheMasterGoes()
     {
-        bool disconnected = false;
-        _client.OnDisconnected += () => disconnected = true;
+        int disconnects = 0;
+        _client.OnDisconnected += () => disconnects++;
+        using TcpClient first = AcceptDevice();
         TcpClient link = AcceptDevice();
+        Assert.Equal(1, disconnects);
+
+        // The first link's reader ends, and the second link goes on reading.
+        var writer = new StreamWriter(link.GetStream()) { AutoFlush = true };
+        writer.WriteLine("{\"type\":\"startProject\",\"content\":{\"projectSrc\":\"B\"}}");
+        RunFramesUntil(() => _wsClient.runningProject != null);
+        writer.WriteLine("stopProject");
+        RunFramesUntil(() => _wsClient.runningProject == null);
+        Assert.Null(_wsClient.runningProject);
+        Assert.Equal(1, disconnects);
 
         link.Close();
-        RunFramesUntil(() => disconnected);
-        Assert.True(disconnected);
+        RunFramesUntil(() => disconnects == 2);
+        Assert.Equal(2, disconnects);
     }
 
     public override void Dispose()

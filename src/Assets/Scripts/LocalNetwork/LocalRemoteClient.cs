@@ -57,9 +57,10 @@ namespace LocalNetworkService
 
             try
             {
-                _client = new TcpClient(ip, Port);
+                TcpClient client = new TcpClient(ip, Port);
+                _client = client;
                 _isRunning = true;
-                _readThread = new Thread(ReadMessages);
+                _readThread = new Thread(() => ReadMessages(client));
                 _readThread.IsBackground = true;
                 _readThread.Start();
 
@@ -123,14 +124,14 @@ namespace LocalNetworkService
             if (IsConnected) ReportLocalProjects();
         }
 
-        private void ReadMessages()
+        private void ReadMessages(TcpClient client)
         {
             try
             {
-                using (NetworkStream stream = _client.GetStream())
+                using (NetworkStream stream = client.GetStream())
                 using (StreamReader reader = new StreamReader(stream, Encoding.UTF8))
                 {
-                    while (_isRunning && _client.Connected)
+                    while (_isRunning && client.Connected)
                     {
                         string msg = reader.ReadLine();
                         if (msg == null) break;
@@ -148,7 +149,7 @@ namespace LocalNetworkService
             finally
             {
                 Utilities.ThreadSafeInvoker.ExecuteInMainThread(() => {
-                    if (_isRunning)
+                    if (_isRunning && _client == client)
                     {
                         _isRunning = false;
                         OnDisconnected?.Invoke();
