@@ -125,7 +125,7 @@ namespace LocalNetworkService
             bgImage.sprite = listBackgroundSprite;
             bgImage.type = Image.Type.Sliced;
             bgImage.pixelsPerUnitMultiplier = 3.0f;
-            bgImage.color = new Color(1, 1, 1, 1);
+            bgImage.color = Color.white;
 
             if (bgImage.sprite == null)
                 bgImage.color = new Color(0, 0, 0, 0.2f);
@@ -146,7 +146,7 @@ namespace LocalNetworkService
             content.anchorMin = new Vector2(0, 1);
             content.anchorMax = new Vector2(1, 1);
             content.pivot = new Vector2(0.5f, 1);
-            content.sizeDelta = new Vector2(0, 0);
+            content.sizeDelta = Vector2.zero;
 
             VerticalLayoutGroup vlg = contentObj.AddComponent<VerticalLayoutGroup>();
             vlg.childControlHeight = true;
@@ -314,8 +314,8 @@ namespace LocalNetworkService
                 txt.fontSize = _projectFontSize;
                 txt.alignment = TextAlignmentOptions.Left;
                 RectTransform rect = txtObj.GetComponent<RectTransform>();
-                rect.anchorMin = new Vector2(0, 0);
-                rect.anchorMax = new Vector2(1, 1);
+                rect.anchorMin = Vector2.zero;
+                rect.anchorMax = Vector2.one;
                 rect.sizeDelta = new Vector2(-10, 0);
                 rect.anchoredPosition = new Vector2(5, 0);
 
