@@ -319,9 +319,8 @@ namespace LocalNetworkService
                 rect.sizeDelta = new Vector2(-10, 0);
                 rect.anchoredPosition = new Vector2(5, 0);
 
-                string src = projectSrc;
                 btn.onClick.AddListener(() => {
-                    SelectProject(src);
+                    SelectProject(projectSrc);
                     foreach (var otherEntry in _projectEntries)
                     {
                         otherEntry.GetComponent<Image>().color = new Color(1, 1, 1, 0.1f);
